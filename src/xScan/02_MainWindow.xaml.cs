@@ -10,6 +10,10 @@ namespace xScan {
             MessageType = messageType;
             InitializeComponent();
 
+            bool isMail = messageType == MainViewModel.MessageType.Mail;
+            Title = isMail ? Properties.Resources.SendMailDialogTitle : Properties.Resources.SendFaxDialogTitle;
+            labelInput.Content = isMail ? Properties.Resources.SendMailLabelMail : Properties.Resources.SendFaxLabelMail;
+
             if (messageType == MainViewModel.MessageType.Fax) {
                 MessageLabel.Visibility = System.Windows.Visibility.Collapsed;
                 MessageText.Visibility = System.Windows.Visibility.Collapsed;
@@ -121,6 +125,22 @@ namespace xScan {
             }
             set {
                 _isCancelled = value;
+            }
+        }
+
+        private async void button_Click(object sender, RoutedEventArgs e) {
+            button.IsEnabled = false;
+            string token = await CloudServiceManager.CreateToken(textBoxUserName.Text, SecureStringHelper.CreateString(pwdBox.SecurePassword));
+            if (!string.IsNullOrEmpty(token)) {
+                CloudServiceManager.ApiToken = SecureStringHelper.CreateSecureString(token);
+                // Fills the e-mail address that sending reads as the sender.
+                await CloudServiceManager.GetCustomerDetails();
+                IsCancelled = false;
+                Close();
+            }
+            else {
+                textBlockInfo.Text = "Die Anmeldung ist fehlgeschlagen. Bitte prüfen Sie Benutzername und Passwort.";
+                button.IsEnabled = true;
             }
         }
     }

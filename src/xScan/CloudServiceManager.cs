@@ -7,7 +7,6 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Security;
-using xScan.ColorMode;
 using System.IO;
 using System.Text;
 using System.Net;
@@ -256,12 +255,12 @@ namespace xScan {
 
         class GetContactListResponse
         {
-            public List<ContactInfo> ContactList { get; set; }
+            public List<Contact> ContactList { get; set; }
             public string state { get; set; }
             public Error error { get; set; }
         }
 
-        public static async Task<List<ContactInfo>> GetContactList(string token)
+        public static async Task<List<Contact>> GetContactList(string token)
         {
             try
             {
