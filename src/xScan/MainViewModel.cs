@@ -83,6 +83,15 @@ namespace xScan
             return marked.Count > 0 ? marked : Pages.ToList();
         }
 
+        private bool NoPagesScanned()
+        {
+            if (Pages.Count > 0)
+                return false;
+
+            MessageBox.Show("Es wurde noch keine Seite gescannt.");
+            return true;
+        }
+
         #region commands
         public ICommand Save
         {
@@ -94,7 +103,7 @@ namespace xScan
 
         private void SaveExecute(object parameter)
         {
-            if (Pages.Count == 0)
+            if (NoPagesScanned())
                 return;
 
             UploadWindow uploadWindow = new UploadWindow(PagesToProcess());
@@ -120,7 +129,7 @@ namespace xScan
 
         private void SendMessage(MessageType messageType, Window owner)
         {
-            if (Pages.Count == 0)
+            if (NoPagesScanned())
                 return;
 
             SendMessageWindow sendMessageWindow = new SendMessageWindow(messageType);
