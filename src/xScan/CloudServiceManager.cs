@@ -17,6 +17,7 @@ namespace xScan {
         private static byte[] cryptKey = System.Text.Encoding.ASCII.GetBytes("CRYPT_KEY_PLACEHOLDER");
         private static string credentialUserName = "User";
         private static string credentialTarget = xScan.Properties.Resources.MainWindowTitle;
+        private static string externalCredentialTarget = credentialTarget + ".External";
         private static SecureString _apiToken = null;
         private static SecureString _externalApiToken = null;
         private static string _developerId = null;
@@ -411,8 +412,8 @@ namespace xScan {
                         {
                             string responseContent = Encoding.UTF8.GetString(e.Result);
                             CreateTokenResponse result = JsonConvert.DeserializeObject<CreateTokenResponse>(responseContent);
-                            // If the state is anything other than SUCCESS on a response without a
-                            // transport error, the entry and the counter are left unchanged.
+                            // Any state other than SUCCESS on a response without a transport
+                            // error marks the entry as failed.
                             if (result.state.Equals("SUCCESS", StringComparison.OrdinalIgnoreCase))
                             {
                                 string uploadElementId = folderInfo.id + "." + fileName;
@@ -429,15 +430,25 @@ namespace xScan {
                                 TemporaryImageFileDirectory.Delete(pdf);
                                 token = "";
                             }
+                            else
+                            {
+                                fileName = fileName.Replace(" (" + numberOfUploadTry + ").pdf", ".pdf");
+                                lock (uploadElementsLock)
+                                {
+                                    uploadElements[folderInfo.id + "." + fileName].progress = 0;
+                                    uploadElements[folderInfo.id + "." + fileName].hasErrors = true;
+                                    amountCurrentlyUploading--;
+                                }
+                            }
                         }
                         else {
                             var encoding = Encoding.UTF8;
-                            // This cast assumes the error is a WebException that carries a
-                            // response. Any other kind of error, or one without a response, throws
-                            // inside the completion handler.
-                            var response = (HttpWebResponse)((WebException)e.Error).Response;
+                            // An error without a response, such as a timeout or a network
+                            // failure, gives an empty body and no result, and the entry is marked
+                            // as failed below.
+                            var response = (e.Error as WebException)?.Response as HttpWebResponse;
                             CreateTokenResponse result;
-                            using (var reader = new StreamReader(response.GetResponseStream(), encoding))
+                            using (var reader = new StreamReader(response?.GetResponseStream() ?? Stream.Null, encoding))
                             {
                                 string responseContent = reader.ReadToEnd();
                                 result = JsonConvert.DeserializeObject<CreateTokenResponse>(responseContent);
@@ -445,7 +456,7 @@ namespace xScan {
                             // On a name clash the upload is retried under a new name, up to ten
                             // times, but never for folders of type 27. Those go to the branch
                             // below and are marked as failed.
-                            if ((result.error.code == "E_FILE_EXISTS") && (numberOfUploadTry < 10) && (folderInfo.typeId != 27))
+                            if ((result?.error?.code == "E_FILE_EXISTS") && (numberOfUploadTry < 10) && (folderInfo.typeId != 27))
                             {
                                 // This turns the current attempt's name back into the base name.
                                 // For example, on try 2 "Scan (2).pdf" becomes "Scan.pdf", which
@@ -475,7 +486,7 @@ namespace xScan {
                                 }
                                 MessageBox.Show("Es ist ein Fehler beim Upload in den Archivordner aufgetreten. Stellen Sie bitte sicher, dass keine Datei mit demselben Namen im gewählten Verzeichnis existiert und Sie Schreibrechte in dem Verzeichnis besitzen.");
                             }
-                            else if (!string.IsNullOrWhiteSpace(result.error?.status) && !string.Equals(result.error?.status, "E_UNKNOWN"))
+                            else if (!string.IsNullOrWhiteSpace(result?.error?.status) && !string.Equals(result.error.status, "E_UNKNOWN"))
                             {
                                 MessageBoxResult qr;
                                 switch (result.error?.status)
@@ -510,7 +521,12 @@ namespace xScan {
                                     case MessageBoxResult.Yes:
                                         // The retry passes true for preventPdfEnhancement, so the
                                         // second attempt skips text recognition. The postfix
-                                        // increment passes the current try count unchanged.
+                                        // increment passes the current try count unchanged. The
+                                        // counter is lowered first, as the retry raises it again.
+                                        lock (uploadElementsLock)
+                                        {
+                                            amountCurrentlyUploading--;
+                                        }
                                         Upload(folderInfo, fileName, pdf, token, window, numberOfUploadTry++, true);
                                         break;
                                 }
@@ -540,6 +556,13 @@ namespace xScan {
             }
             catch (Exception ex)
             {
+                fileName = fileName.Replace(" (" + numberOfUploadTry + ").pdf", ".pdf");
+                lock (uploadElementsLock)
+                {
+                    uploadElements[folderInfo.id + "." + fileName].progress = 0;
+                    uploadElements[folderInfo.id + "." + fileName].hasErrors = true;
+                    amountCurrentlyUploading--;
+                }
                 System.Windows.MessageBox.Show(ex.Message);
             }
             return false;
@@ -731,9 +754,7 @@ namespace xScan {
                             content = JsonConvert.SerializeObject(createFaxMessageRequest);
                         }
                         var httpContent = new StringContent(content, Encoding.UTF8, "application/json");
-                        // The response is waited for synchronously with .Result, which blocks the
-                        // calling thread until the post finishes.
-                        using (var response = client.PostAsync(url, httpContent).Result) {
+                        using (var response = await client.PostAsync(url, httpContent)) {
                             // A non-success HTTP status throws here, and the exception message is
                             // shown by the catch below.
                             response.EnsureSuccessStatusCode();
@@ -808,21 +829,20 @@ namespace xScan {
         }
 
         /// <summary>
-        /// This reads and writes the same credential target as ApiToken, so setting either one
-        /// overwrites the stored value of the other.
+        /// Kept under its own credential target, so it never overwrites the stored ApiToken.
         /// </summary>
         public static SecureString ExternalApiToken {
             get {
                 if (_externalApiToken == null) 
                 {
-                    _externalApiToken = PasswordStorage.Load(credentialTarget, cryptKey);
+                    _externalApiToken = PasswordStorage.Load(externalCredentialTarget, cryptKey);
                 }
                 return _externalApiToken;
             }
             set 
             {
                 _externalApiToken = value;
-                PasswordStorage.Store(credentialTarget, credentialUserName, value, cryptKey);
+                PasswordStorage.Store(externalCredentialTarget, credentialUserName, value, cryptKey);
             }
         }
 

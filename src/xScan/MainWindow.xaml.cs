@@ -131,15 +131,18 @@ namespace xScan
                     }
                     else if (dialog.ClosingAction == closingAction.CANCEL)
                     {
-                        // Cancelling keeps the window open and the scanner open. Closing with no
-                        // pending or failed uploads skips every branch, so the scanner is not
-                        // disposed here.
+                        // Cancelling keeps the window open and the scanner open.
                         e.Cancel = true;
                     }
 
 
 
 
+                }
+                else
+                {
+                    base.OnClosing(e);
+                    _scanner.Dispose();
                 }
 
             }
@@ -196,13 +199,13 @@ namespace xScan
             }
             catch (Exception exc)
             {
+                MessageBox.Show(exc.Message);
             }
         }
 
         /// <summary>
         /// Ctrl+wheel zooms the selected page in steps of 0.1, which the preview's ScaleTransform
-        /// binds to. There is no lower bound, so repeated zoom-out can reach zero or negative
-        /// scale.
+        /// binds to. Zooming out stops at 0.1.
         /// </summary>
         private void ScrollViewer_MouseWheel(object sender, MouseWheelEventArgs e)
         {
@@ -217,7 +220,7 @@ namespace xScan
                 }
                 else
                 {
-                    item.Scale -= 0.1f;
+                    item.Scale = Math.Max(0.1f, item.Scale - 0.1f);
                 }
             }
         }
@@ -245,7 +248,10 @@ namespace xScan
 
         void OnMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            // Clicking the list background clears the whole selection.
+            // Clicking the list background clears the whole selection. The pages' flags are
+            // cleared first, because the selection handler reselects a removed page still flagged.
+            foreach (PageViewModel page in ImageList.Items)
+                page.IsSelected = false;
             ImageList.SelectedIndex = -1;
         }
 

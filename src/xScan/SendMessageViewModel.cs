@@ -352,7 +352,7 @@ namespace xScan
 			{
 				MailAddress m = new MailAddress(emailaddress);
 
-				Regex regex = new Regex(@"^([\w\.\-]+)@([\w\-]+)((\.(\w)*)+)$");
+				Regex regex = new Regex(@"^([\w\.\-]+)@([\w\-]+)((\.([\w\-])*)+)$");
 				Match match = regex.Match(emailaddress);
 				if (match.Success)
 					return true;

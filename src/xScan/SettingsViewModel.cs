@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
@@ -41,7 +42,7 @@ namespace xScan
 
         private string _textCloseButton = Resources.TextCloseButtonSettings;
 
-        List<ScanFolderEntry> _teamRooms;
+        ObservableCollection<ScanFolderEntry> _teamRooms;
 
         List<ScanFolderEntry> _foldersInTeamRoom;
 
@@ -143,16 +144,17 @@ namespace xScan
             }
         }
 
-        public List<ScanFolderEntry> TeamRooms
+        public ObservableCollection<ScanFolderEntry> TeamRooms
         {
             get
             {
                 // The empty list is assigned before the load starts. Because of this, the
                 // TeamRooms.Add calls inside GetRoomsExecute do not start another load. Rooms are
-                // added after the service call returns, not before this getter returns.
+                // added after the service call returns, and the collection reports each one to
+                // the bound room list.
                 if (_teamRooms == null)
                 {
-                    _teamRooms = new List<ScanFolderEntry>();
+                    _teamRooms = new ObservableCollection<ScanFolderEntry>();
 
                     if (GetRooms.CanExecute(null))
                     {
@@ -574,6 +576,7 @@ namespace xScan
             }
             catch(Exception ex)
             {
+                IsBusy = false;
                 MessageBox.Show(ex.Message);
             }
         }
