@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using xScan.Properties;
 using Image = System.Drawing.Image;
-using xScan;
 using System.IO;
 using System.Linq;
 
@@ -23,14 +22,14 @@ namespace xScan
     {
         private readonly Twain32 _scanner = new Twain32();
 
-        private DispatcherTimer DispatcherTimer = new DispatcherTimer();
+        private DispatcherTimer dispatcherTimer = new DispatcherTimer();
         public MainWindow()
         {
             InitializeComponent();
             ImageList.SelectionChanged += OnSelectionChanged;
-            DispatcherTimer.Tick += dispatcherTimer_Tick;
-            DispatcherTimer.Interval = new TimeSpan(0, 0, 1);
-            DispatcherTimer.Start();
+            dispatcherTimer.Tick += dispatcherTimer_Tick;
+            dispatcherTimer.Interval = new TimeSpan(0, 0, 1);
+            dispatcherTimer.Start();
 
             // Each startup step has its own catch, so a failure in loading pending files, checking
             // the version or opening TWAIN does not stop the window from opening.
@@ -113,7 +112,7 @@ namespace xScan
 
                     // The dialog's return value is not used. The chosen ClosingAction decides the
                     // outcome.
-                    Nullable<bool> result = dialog.ShowDialog();
+                    dialog.ShowDialog();
                     if (dialog.ClosingAction == closingAction.SAVE)
                     {
 
@@ -230,10 +229,10 @@ namespace xScan
             CheckBox element = sender as CheckBox;
             if (element != null)
             {
-                bool? element2 = element.IsChecked;
-                if (element2.HasValue)
+                bool? isChecked = element.IsChecked;
+                if (isChecked.HasValue)
                 {
-                    Settings.Default.DisableScannerUI = element2.Value;
+                    Settings.Default.DisableScannerUI = isChecked.Value;
                 }
                 else
                 {
@@ -332,27 +331,27 @@ namespace xScan
                 if (System.Windows.Forms.Control.ModifierKeys == System.Windows.Forms.Keys.Shift)
                 {
                     //  Shift if held for range selection
-                    int lastIndex2;
+                    int firstIndex;
                     // The range anchor is the second-to-last entry of the snapshot, taken as the
                     // previously picked page, with the newly added page as the other end. With a
                     // one-item snapshot, the anchor is that item itself.
                     if (items.Count() - 2 >= 0)
                     {
-                        lastIndex2 = ImageList.Items.IndexOf(items[items.Count() - 2]);
+                        firstIndex = ImageList.Items.IndexOf(items[items.Count() - 2]);
                     }
                     else
                     {
-                        lastIndex2 = ImageList.Items.IndexOf(items[items.Count() - 1]);
+                        firstIndex = ImageList.Items.IndexOf(items[items.Count() - 1]);
                     }
                     int lastIndex = ImageList.SelectedIndex;
 
 
                     // Orders the two ends so the loop runs upward. For example, an anchor at 5 and
                     // a click at 2 give the range 2..5, which is 4 pages.
-                    if (lastIndex2 > lastIndex)
+                    if (firstIndex > lastIndex)
                     {
-                        int itemp = lastIndex2;
-                        lastIndex2 = lastIndex;
+                        int itemp = firstIndex;
+                        firstIndex = lastIndex;
                         lastIndex = itemp;
                     }
 
@@ -363,13 +362,13 @@ namespace xScan
                         ((PageViewModel)ImageList.Items[i]).IsSelected = false;
                     }
 
-                    items = new PageViewModel[lastIndex - lastIndex2 + 1];
+                    items = new PageViewModel[lastIndex - firstIndex + 1];
 
-                    int e2 = 0;
-                    for (int i = lastIndex2; i <= lastIndex; i++)
+                    int position = 0;
+                    for (int i = firstIndex; i <= lastIndex; i++)
                     {
-                        items[e2] = (PageViewModel)ImageList.Items[i];
-                        ++e2;
+                        items[position] = (PageViewModel)ImageList.Items[i];
+                        ++position;
                     }
 
                 }
