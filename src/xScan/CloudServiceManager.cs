@@ -364,11 +364,11 @@ namespace xScan {
                     // The OCR choice is taken from Persistance when it is present, and otherwise
                     // from the saved settings. Passing preventPdfEnhancement overrides both.
                     bool enhancePdf = !preventPdfEnhancement && (bool)(Persistance.Instance?.Get("IsPerformOcrScanSelected") ?? Properties.Settings.Default.IsPerformOcrScanSelected);
-                    string excapedFileName = Uri.EscapeDataString(fileName);
+                    string escapedFileName = Uri.EscapeDataString(fileName);
                     // The DoNotOverwrite option makes the server reject an existing name with
                     // E_FILE_EXISTS, which drives the renaming retries.
                     var url = string.Format("{0}/cloud/Upload?folderId={1}&fileName={2}&option=DoNotOverwrite&enhancePdf={3}", 
-                        Properties.Settings.Default.ApiUrl.TrimEnd('/'), folderInfo.id, excapedFileName, enhancePdf.ToString());
+                        Properties.Settings.Default.ApiUrl.TrimEnd('/'), folderInfo.id, escapedFileName, enhancePdf.ToString());
 
                     webClient.Headers.Add("Accept", "application/json");
                     webClient.Headers.Add("X-QUABERIX-DEVID", DeveloperId);

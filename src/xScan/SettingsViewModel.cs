@@ -177,10 +177,7 @@ namespace xScan
             {
                 if (_foldersInTeamRoom == null)
                 {
-                    if (_foldersInTeamRoom == null)
-                    {
-                        _foldersInTeamRoom = new List<ScanFolderEntry>();
-                    }
+                    _foldersInTeamRoom = new List<ScanFolderEntry>();
                 }
 
                 return _foldersInTeamRoom;
